@@ -23,8 +23,8 @@ namespace VDM
         string version_path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "version.txt");
         string launch_path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory);
         string exe_name = "VDM.Manager_V3.exe";
-        string fileName = "VDMManager.zip";
-        string updateFileName = "VDMUpdate.zip";
+        string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VDMManager.zip");
+        string updateFileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VDMUpdate.zip");
         public MainWindow()
         {
             InitializeComponent();
@@ -36,32 +36,66 @@ namespace VDM
 
         private async void CheckForUpdate()
         {
-            // 读取当前版本号
-            current_version = File.ReadAllText(version_path);
-
-            string api = url + "/api/Update/Version";
-            string version = await HttpGetAsync(api);
-
-            if (current_version == version)
+            try
             {
-                await Task.Delay(2000);
-                StartExeAndClose();
+                // 读取当前版本号
+                current_version = File.ReadAllText(version_path);
 
-            }
-            else
-            {
-                update_window.Opacity = 1;
-                progressBar.Visibility = Visibility.Visible;
+                string api = url + "/api/Update/Version";
+                string version = await HttpGetAsync(api);
 
-                status_txt.Text = "正在下载...";
-
-                if (current_version == "0.0.0")
+                if (current_version == version)
                 {
-                    await DownloadFileAsync(url + "/api/Update/Download", fileName);
+                    await Task.Delay(2000);
+                    StartExeAndClose();
+
                 }
                 else
                 {
-                    await DownloadFileAsync(url + "/api/Update/DownloadUpdate", updateFileName);
+                    update_window.Opacity = 1;
+                    progressBar.Visibility = Visibility.Visible;
+
+                    status_txt.Text = "正在下载...";
+
+                    if (current_version == "0.0.0")
+                    {
+                        await DownloadFileAsync(url + "/api/Update/Download", fileName);
+                    }
+                    else
+                    {
+                        await DownloadFileAsync(url + "/api/Update/DownloadUpdate", updateFileName);
+                    }
+
+                    if (!Directory.Exists(launch_path))
+                    {
+                        Directory.CreateDirectory(launch_path);
+                    }
+                    // 解压ZIP文件
+                    if (current_version == "0.0.0")
+                    {
+                        ExtractZipFile(fileName, launch_path);
+                        File.Delete(fileName);
+                    }
+                    else
+                    {
+                        ExtractZipFile(updateFileName, launch_path);
+                        File.Delete(updateFileName);
+                    }
+                    File.WriteAllText(version_path, launch_version);
+
+                    status_txt.Text = "下载完成";
+                    await Task.Delay(2000);
+                    StartExeAndClose();
+                }
+            }
+            catch (Exception ex)
+            {
+                update_window.Opacity = 1;
+                status_txt.Text = ex.Message;
+                if (File.Exists(Path.Combine(launch_path, exe_name)))
+                {
+                    await Task.Delay(2000);
+                    StartExeAndClose();
                 }
             }
 
@@ -88,35 +122,11 @@ namespace VDM
             }
         }
 
-        private async void progressChanged(object sender, DownloadProgressChangedEventArgs e)
+        private void progressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             progressBar.Maximum = 100;
             progressBar.Value = e.ProgressPercentage;
             progress_txt.Text = $"{e.ProgressPercentage}%";
-
-            if (e.ProgressPercentage == 100)
-            {
-                if (!Directory.Exists(launch_path))
-                {
-                    Directory.CreateDirectory(launch_path);
-                }
-                // 解压ZIP文件
-                if (current_version == "0.0.0")
-                {
-                    ExtractZipFile(fileName, launch_path);
-                    File.Delete(fileName);
-                }
-                else
-                {
-                    ExtractZipFile(updateFileName, launch_path);
-                    File.Delete(updateFileName);
-                }
-                File.WriteAllText(version_path, launch_version);
-
-                status_txt.Text = "下载完成";
-                await Task.Delay(2000);
-                StartExeAndClose();
-            }
         }
 
 
@@ -153,7 +163,7 @@ namespace VDM
                         }
                         catch
                         {
-
+                            throw;
                         }
                     }
                 }
@@ -219,7 +229,10 @@ namespace VDM
 
                                         if (string.IsNullOrEmpty(installLocation))
                                         {
-                                            subKey.SetValue("InstallLocation", AppDomain.CurrentDomain.BaseDirectory, RegistryValueKind.String);
+                                            using (RegistryKey writableKey = uninstallKey.OpenSubKey(subKeyName, true))
+                                            {
+                                                writableKey.SetValue("InstallLocation", AppDomain.CurrentDomain.BaseDirectory, RegistryValueKind.String);
+                                            }
                                         }
                                     }
                                 }
