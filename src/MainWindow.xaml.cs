@@ -21,7 +21,7 @@ namespace VDM
         private string current_version;
 
         string version_path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "version.txt");
-        string launch_path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory);
+        string launch_path = AppDomain.CurrentDomain.BaseDirectory;
         string exe_name = "VDM.Manager_V3.exe";
         string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VDMManager.zip");
         string updateFileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VDMUpdate.zip");
@@ -107,8 +107,7 @@ namespace VDM
             {
                 HttpResponseMessage resp = await client.GetAsync(url);
                 resp.EnsureSuccessStatusCode();
-                string s = await resp.Content.ReadAsStringAsync();
-                launch_version = s;
+                launch_version = await resp.Content.ReadAsStringAsync();
                 return launch_version;
             }
         }
@@ -151,15 +150,13 @@ namespace VDM
                     {
                         try
                         {
-                            string path = entryPath;
-
-                            string directory = Path.GetDirectoryName(path);
+                            string directory = Path.GetDirectoryName(entryPath);
                             if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                             {
                                 Directory.CreateDirectory(directory);
                             }
 
-                            entry.WriteToFile(path, new ExtractionOptions() { ExtractFullPath = true, Overwrite = true });
+                            entry.WriteToFile(entryPath, new ExtractionOptions() { ExtractFullPath = true, Overwrite = true });
                         }
                         catch
                         {
