@@ -148,20 +148,13 @@ namespace VDM
                     }
                     else
                     {
-                        try
+                        string directory = Path.GetDirectoryName(entryPath);
+                        if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                         {
-                            string directory = Path.GetDirectoryName(entryPath);
-                            if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
-                            {
-                                Directory.CreateDirectory(directory);
-                            }
+                            Directory.CreateDirectory(directory);
+                        }
 
-                            entry.WriteToFile(entryPath, new ExtractionOptions() { ExtractFullPath = true, Overwrite = true });
-                        }
-                        catch
-                        {
-                            throw;
-                        }
+                        entry.WriteToFile(entryPath, new ExtractionOptions() { ExtractFullPath = true, Overwrite = true });
                     }
                 }
 
