@@ -190,7 +190,7 @@ namespace VDM
             Application.Current.Shutdown();
         }
 
-        private async void RegeditPath()
+        private void RegeditPath()
         {
             string[] registryKeys =
             {
